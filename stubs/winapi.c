@@ -165,7 +165,7 @@ uint32_t NtQuerySystemInformation(int cls, uint8_t *buf, int len, int *ret) {
         if (need + size <= (size_t)len) {
             uint8_t *rec = buf + need;
             memset(rec, 0, size);
-            if (any) PUT(uint32_t, last, need - last);  /* the previous record points here */
+            if (any) *(uint32_t *)(buf + last) = (uint32_t)(need - last);  /* the previous record points here */
             PUT(uint32_t, 4, p.threads);
             PUT(int64_t, 8, p.rss_anon);
             PUT(uint64_t, 24, (p.utime + p.stime) * 30000000ull);     /* moves with CPU use */
@@ -290,7 +290,6 @@ static void trash_dir(char *out, size_t cap, const char *sub) {
     const char *x = getenv("XDG_DATA_HOME");
     if (x && *x) snprintf(out, cap, "%s/Trash/%s", x, sub);
     else snprintf(out, cap, "%s/.local/share/Trash/%s", getenv("HOME") ? getenv("HOME") : "", sub);
-    for (char *c = out; *c; c++) if (*c == '\\') *c = '/';   /* a Windows-shaped profile path */
 }
 
 static int64_t rb_bytes;
