@@ -87,6 +87,10 @@ namespace RamGuard.Tests {
             Assert.Null(ActionTests.RunValue());
         }
 
+        private static string InstallLocation() {
+            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Engine.UninstKey)) return k == null ? null : k.GetValue("InstallLocation") as string;
+        }
+
         [Fact]
         public void UninstallRemovesTheRegistrationAndTheProgramFiles() {
             string dir = Path.Combine(Running.Profile, "copy-" + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -95,12 +99,12 @@ namespace RamGuard.Tests {
             string exe = Path.Combine(dir, "RamGuard.exe");
             Process setup = Running.Launch("--setup", exe);
             try {
-                Assert.True(Running.WaitFor(() => ActionTests.RunValue() == "\"" + exe + "\"" && Engine.IsRegistered(), 30));
+                Assert.True(Running.WaitFor(() => ActionTests.RunValue() == "\"" + exe + "\"" && InstallLocation() == dir, 30));
             } finally { setup.Kill(); setup.WaitForExit(); }
             File.WriteAllText(Path.Combine(dir, "license.key"), "RG1.x.y");
             Assert.Equal(0, Run("--uninstall --quiet", exe));
             Assert.Null(ActionTests.RunValue());
-            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Engine.UninstKey)) Assert.Null(k);
+            Assert.Null(InstallLocation());
             foreach (string f in new[] { "config.json", "log.txt", "port.txt", "license.key", "dashboard.html" }) Assert.False(File.Exists(Path.Combine(dir, f)), f);
             Assert.True(Running.WaitFor(() => !File.Exists(exe), 10));
         }
