@@ -220,8 +220,8 @@ BOOL SetProcessWorkingSetSize(intptr_t h, intptr_t min, intptr_t max) { (void)mi
 
 /* class 60: the command line as a UNICODE_STRING followed by its text */
 uint32_t NtQueryInformationProcess(intptr_t h, int cls, uint8_t *buf, int len, int *ret) {
-    static char raw[65536];
-    static WCHAR text[32767];
+    char raw[65536];
+    WCHAR text[32767];
     if (cls != 60) return 0xC0000003u;
     char path[64];
     snprintf(path, sizeof path, "/proc/%d/cmdline", handle_pid(h));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -95,7 +96,7 @@ namespace RamGuard.Tests {
         }
 
         [Fact]
-        public void TestNoteShowsAToastThroughTheTray() {
+        public void TrayShowsFreeRamPausesAndShowsTestNoteToasts() {
             Engine eng = NewEngine();
             var web = new WebServer(eng);
             web.Start(18800);
@@ -108,7 +109,14 @@ namespace RamGuard.Tests {
             Assert.Equal(true, r["ok"]);
             Form toast = null;
             Assert.True(Running.WaitFor(() => (toast = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "Toast" && f.Visible)) != null, 10));
-            toast.Invoke((Action)Application.ExitThread);
+            toast.Invoke((Action)(() => {
+                var ni = (NotifyIcon)typeof(TrayApp).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+                Assert.NotNull(ni.Icon);
+                Assert.StartsWith("حارس الرام — الفاضي ", ni.Text);
+                ((ToolStripMenuItem)typeof(TrayApp).GetField("pauseItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).PerformClick();
+                Application.ExitThread();
+            }));
+            Assert.True(eng.Options.paused);
             Assert.True(ui.Join(10000));
         }
     }
