@@ -72,6 +72,7 @@ namespace RamGuard.Tests {
             Assert.Contains("var TOKEN = \"" + rg.Token + "\", lang = \"" + rg.State()["lang"] + "\"", page.Body);
             Assert.DoesNotContain("{{", page.Body);
             Assert.Equal(403, rg.Http("GET", "/", host: "example.com").Code);
+            Assert.Equal("PNG", rg.Http("GET", "/favicon.ico").Body.Substring(1, 3));
         }
 
         [Fact]
