@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -24,7 +25,7 @@ namespace RamGuard.Tests {
             double free = double.Parse(Regex.Match(ready, @"free=([\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
             Assert.InRange(free, MemInfoGb("MemAvailable") - 0.5, MemInfoGb("MemAvailable") + 0.5);
             Assert.StartsWith("WAIT code=ram ", rg.Http("GET", "/ready?fmt=text&need=100000").Body);
-            string[] card = File.ReadAllLines(Path.Combine(Running.Root, "stubs/gpu.csv"))[0].Split(',');
+            string[] card = File.ReadAllLines(Path.Combine(Running.Root, "stubs/gpu.csv")).First(l => !l.StartsWith("#")).Split(',');
             double vfree = (int.Parse(card[1].Trim()) - int.Parse(card[2].Trim())) / 1024.0;
             Assert.StartsWith("WAIT code=vram ", rg.Http("GET", "/ready?fmt=text&need=1&vram=" + (vfree + 1).ToString(CultureInfo.InvariantCulture)).Body);
             Assert.StartsWith("READY code=ok ", rg.Http("GET", "/ready?fmt=text&need=1&vram=" + (vfree - 1).ToString(CultureInfo.InvariantCulture)).Body);
