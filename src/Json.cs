@@ -113,7 +113,6 @@ namespace RamGuard {
             else if (o is string) Quote(sb, (string)o);
             else if (o is bool) sb.Append((bool)o ? "true" : "false");
             else if (o is double) sb.Append(((double)o).ToString("R", CultureInfo.InvariantCulture));
-            else if (o is float) sb.Append(((float)o).ToString("R", CultureInfo.InvariantCulture));
             else if (o is IFormattable) sb.Append(((IFormattable)o).ToString(null, CultureInfo.InvariantCulture));
             else if (o is IDictionary) {
                 sb.Append('{');

@@ -77,9 +77,8 @@ namespace RamGuard.Tests {
 
         [Fact]
         public void AutostartWritesAndRemovesTheRunValue() {
-            string exe = Path.Combine(Running.Root, "src/bin/Debug/net48/RamGuard.exe");
             Assert.Equal(true, Act("{\"type\":\"autostart\",\"on\":true}")["ok"]);
-            Assert.Equal("\"" + exe + "\"", RunValue());
+            Assert.Equal("\"" + Running.Exe + "\"", RunValue());
             Assert.Equal(true, rg.State()["autostart"]);
             Assert.Equal(true, Act("{\"type\":\"autostart\",\"on\":false}")["ok"]);
             Assert.Null(RunValue());

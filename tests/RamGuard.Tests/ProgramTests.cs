@@ -7,8 +7,6 @@ using Xunit;
 namespace RamGuard.Tests {
     // The starts of RamGuard.exe (Program.Main), each as a user runs it.
     public class ProgramTests {
-        private static readonly string Exe = Path.Combine(Running.Root, "src/bin/Debug/net48/RamGuard.exe");
-
         private static int Run(string args, string exe = null) {
             using (Process p = Running.Launch(args, exe)) { Assert.True(p.WaitForExit(60000)); return p.ExitCode; }
         }
@@ -81,7 +79,7 @@ namespace RamGuard.Tests {
             string home = Running.NewHome();
             Process on = Running.Launch("--autostart-on --home \"" + home + "\"");
             try {
-                Assert.True(Running.WaitFor(() => ActionTests.RunValue() == "\"" + Exe + "\"", 30));
+                Assert.True(Running.WaitFor(() => ActionTests.RunValue() == "\"" + Running.Exe + "\"", 30));
             } finally { on.Kill(); on.WaitForExit(); }
             Assert.Equal(0, Run("--autostart-off"));
             Assert.Null(ActionTests.RunValue());
@@ -95,7 +93,7 @@ namespace RamGuard.Tests {
         public void UninstallRemovesTheRegistrationAndTheProgramFiles() {
             string dir = Path.Combine(Running.Profile, "copy-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(dir);
-            foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Exe))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Running.Exe))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
             string exe = Path.Combine(dir, "RamGuard.exe");
             Process setup = Running.Launch("--setup", exe);
             try {

@@ -12,6 +12,7 @@ namespace RamGuard.Tests {
     /// </summary>
     public sealed class Running : IDisposable {
         public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Running).Assembly.Location), "../../../../.."));
+        public static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/RamGuard.exe");
         public static readonly string Profile = Environment.GetEnvironmentVariable("RAMGUARD_PROFILE") ?? Path.GetTempPath();
         public readonly string Home;
         public Process Proc;
@@ -29,7 +30,7 @@ namespace RamGuard.Tests {
 
         public static Process Launch(string args, string exe = null) {
             var si = new ProcessStartInfo("bash", "\"" + Root + "/stubs/run\" " + args) { UseShellExecute = false };
-            si.EnvironmentVariables["RAMGUARD_EXE"] = exe ?? Path.Combine(Root, "src/bin/Debug/net48/RamGuard.exe");
+            si.EnvironmentVariables["RAMGUARD_EXE"] = exe ?? Exe;
             return Process.Start(si);
         }
 
