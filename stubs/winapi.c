@@ -91,6 +91,7 @@ static int read_proc(int pid, PROC *p) {
     long nice, threads;
     if (sscanf(close + 2, "%c %d %*d %*d %*d %*d %*u %*u %*u %*u %*u %lu %lu %*d %*d %*d %ld %ld %*d %lu",
                &state, &p->ppid, &p->utime, &p->stime, &nice, &threads, &p->start) != 7) return 0;
+    if (state == 'Z') return 0;                   /* exited, not yet reaped: Windows lists no such process */
     p->nice = (int)nice;
     p->threads = (int)threads;
     snprintf(path, sizeof path, "/proc/%d/status", pid);
@@ -177,7 +178,7 @@ uint32_t NtQuerySystemInformation(int cls, uint8_t *buf, int len, int *ret) {
             PUT(uintptr_t, 64, (uintptr_t)(rec + 256));
             PUT(int32_t, 72, base_priority(p.nice));
             PUT(uintptr_t, 80, p.pid);
-            PUT(uintptr_t, 88, p.ppid);
+            PUT(uintptr_t, 88, p.ppid == 1 ? 0 : p.ppid);            /* Linux hands an orphan to pid 1 */
             PUT(uint32_t, 100, p.session);
             PUT(int64_t, 144, p.vm_rss);
             PUT(int64_t, 200, p.rss_anon + p.vm_swap);
@@ -194,10 +195,11 @@ uint32_t NtQuerySystemInformation(int cls, uint8_t *buf, int len, int *ret) {
 
 static int handle_pid(intptr_t h) { return h == -1 ? getpid() : (int)((h - HANDLE_BASE) / 4); }
 
-/* a handle carries the pid; none for a process that is gone or can't be signalled */
+/* a handle carries the pid; none for a process that is gone, has exited or can't be signalled */
 intptr_t OpenProcess(uint32_t access, BOOL inherit, uint32_t pid) {
+    PROC p;
     (void)access; (void)inherit;
-    return kill((pid_t)pid, 0) == 0 ? HANDLE_BASE + (intptr_t)pid * 4 : 0;
+    return kill((pid_t)pid, 0) == 0 && read_proc((int)pid, &p) ? HANDLE_BASE + (intptr_t)pid * 4 : 0;
 }
 
 BOOL CloseHandle(intptr_t h) { (void)h; return 1; }

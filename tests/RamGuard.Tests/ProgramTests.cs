@@ -44,15 +44,21 @@ namespace RamGuard.Tests {
         }
 
         [Fact]
-        public void StrongModeClosesListedProgramsWhenRamIsInDanger() {
-            using (var rg = new Running()) {
-                Process p = Running.Victim("rgvictim");
-                rg.Api("action", "{\"type\":\"killlist\",\"name\":\"rgvictim\",\"on\":true}");
-                Assert.False(p.WaitForExit(3000));
-                rg.Api("config", "{\"mode\":3,\"thresholdGb\":200,\"dangerGb\":199}");
-                Assert.True(p.WaitForExit(20000));
-                Assert.Contains("rgvictim", File.ReadAllText(Path.Combine(rg.Home, "log.txt")));
-                Assert.True(File.Exists(Path.Combine(rg.Home, "incidents.json")));
+        public void StrongModeClosesListedProgramsAndStaleOrphansWhenRamIsInDanger() {
+            string home = Running.NewHome(), log = Path.Combine(home, "log.txt");
+            File.WriteAllText(Path.Combine(home, "config.json"), "{\"orphanDeadMin\":0,\"orphanKillMinMb\":0}");
+            using (var rg = new Running(home)) {
+                Process p = Running.Victim("rgvictim"), orphan = Running.Victim("python", true);
+                try {
+                    rg.Api("action", "{\"type\":\"killlist\",\"name\":\"rgvictim\",\"on\":true}");
+                    Assert.False(p.WaitForExit(3000));
+                    rg.Api("config", "{\"mode\":3,\"thresholdGb\":200,\"dangerGb\":199}");
+                    Assert.True(p.WaitForExit(20000));
+                    Assert.Contains("rgvictim", File.ReadAllText(log));
+                    Assert.True(Running.WaitFor(() => File.ReadAllText(log).Contains("تلقائي: python (PID " + orphan.Id + ") — "), 20));
+                    Assert.Contains(" — يتيم عالق منذ ", File.ReadAllText(log));
+                    Assert.True(File.Exists(Path.Combine(rg.Home, "incidents.json")));
+                } finally { try { orphan.Kill(); } catch { } }
             }
         }
 

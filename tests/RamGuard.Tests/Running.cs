@@ -84,12 +84,14 @@ namespace RamGuard.Tests {
             return (System.Collections.Generic.Dictionary<string, object>)Json.Parse(Api("state"));
         }
 
-        /// <summary>A process of our own under a name of our own: a copy of sleep.</summary>
-        public static Process Victim(string name) {
+        /// <summary>A process of our own under a name of our own: a copy of sleep; an orphan's parent has exited.</summary>
+        public static Process Victim(string name, bool orphan = false) {
             string exe = Path.Combine(Profile, name);
             if (!File.Exists(exe)) File.Copy("/bin/sleep", exe);
             Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
-            return Process.Start(new ProcessStartInfo(exe, "600") { UseShellExecute = false });
+            if (!orphan) return Process.Start(new ProcessStartInfo(exe, "600") { UseShellExecute = false });
+            var sh = Process.Start(new ProcessStartInfo("bash", "-c '\"" + exe + "\" 600 & echo $!'") { UseShellExecute = false, RedirectStandardOutput = true });
+            return Process.GetProcessById(int.Parse(sh.StandardOutput.ReadLine()));
         }
 
         public static bool WaitFor(Func<bool> cond, int seconds) {
