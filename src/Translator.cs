@@ -125,7 +125,7 @@ namespace RamGuard {
               "Older than 30 days · only while Adobe apps are closed · Premiere rebuilds it when needed");
             X("الأقدم من 30 يومًا · يُعاد تنزيله عند الحاجة",
               "Older than 30 days · downloaded again when needed");
-            X("كنت سأنظّف أنواع الملفات المحددة الآن (الحجم يظهر في قسم الملفات)",
+            F("كنت سأنظّف أنواع الملفات المحددة الآن (الحجم يظهر في قسم الملفات)",
               "would clean the selected file types now (the size is shown in the Files section)");
 
             // ---- log line category names with their counters ----

@@ -23,6 +23,7 @@ namespace RamGuard.Tests {
                 Utilities.IsEnglish = true;
                 Assert.Equal("Pause", Utilities.Translate("إيقاف مؤقت"));
                 Assert.Equal("RamGuard", Utilities.AppName);
+                Assert.Equal("Simulation: would clean the selected file types now (the size is shown in the Files section)", Utilities.Translate("محاكاة: كنت سأنظّف أنواع الملفات المحددة الآن (الحجم يظهر في قسم الملفات)"));
                 Utilities.IsEnglish = false;
                 Assert.Equal("إيقاف مؤقت", Utilities.Translate("إيقاف مؤقت"));
             } finally { Utilities.IsEnglish = was; }
