@@ -53,9 +53,9 @@ namespace RamGuard {
         private static string Smi(string args) {
             var si = new ProcessStartInfo("nvidia-smi", args) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
             using (Process p = Process.Start(si)) {
-                string o = p.StandardOutput.ReadToEnd();
+                var o = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(5000)) { try { p.Kill(); } catch { } return null; }
-                return p.ExitCode == 0 ? o : null;
+                return p.ExitCode == 0 ? o.Result : null;
             }
         }
     }

@@ -37,6 +37,21 @@ namespace RamGuard.Tests {
         }
 
         [Fact]
+        public void GateWaitsNoMoreThanFiveSecondsForACardThatDoesNotAnswer() {
+            Engine eng = NewEngine();
+            string dir = Running.NewHome(), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(dir, "nvidia-smi"), "#!/bin/sh\nexec sleep 30\n");
+            Process.Start("chmod", "+x \"" + dir + "/nvidia-smi\"").WaitForExit();
+            try {
+                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+                Thread.Sleep(3100);
+                var sw = Stopwatch.StartNew();
+                Assert.Equal(-1.0, eng.Gate(1, 0, false)["vramFreeGb"]);
+                Assert.True(sw.Elapsed.TotalSeconds < 10);
+            } finally { Environment.SetEnvironmentVariable("PATH", path); Thread.Sleep(3100); Gpu.Refresh(); }
+        }
+
+        [Fact]
         public void SafeRootRefusesShortMissingLinkedAndOwnFolders() {
             string temp = Path.GetTempPath(), deep = Path.Combine(temp, "rg-safe"), link = Path.Combine(temp, "rg-link");
             Directory.CreateDirectory(deep);
