@@ -82,7 +82,7 @@ namespace RamGuard {
       bool owns = false;
       // Clean-up of the account-wide entries is allowed only when the registered InstallLocation
       // equals this folder, compared without trailing backslashes.
-      try { using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RamGuard")) owns = rk != null && string.Equals((rk.GetValue("InstallLocation") as string)?.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); } catch {}
+      try { using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Engine.UninstKey)) owns = rk != null && string.Equals((rk.GetValue("InstallLocation") as string)?.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); } catch {}
 
       // 4) أغلق العرض المرتبط مباشرةً بهذا المسار فقط.
       string ui = Path.Combine(dir, "ui");
@@ -97,9 +97,9 @@ namespace RamGuard {
       if (owns) {
         // 5) أزل التشغيل التلقائي وتسجيل الإزالة والاختصارات لهذا الحساب.
         try { if (Engine.ReadAutostart()) Engine.WriteAutostart(false); } catch {}
-        try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RamGuard", false); } catch {}
+        try { Registry.CurrentUser.DeleteSubKeyTree(Engine.UninstKey, false); } catch {}
         foreach (Environment.SpecialFolder fld in new Environment.SpecialFolder[] { Environment.SpecialFolder.Programs, Environment.SpecialFolder.DesktopDirectory })
-          foreach (string nm in new string[] { "حارس الرام.lnk", "RamGuard.lnk" }) try { string sc = Path.Combine(Environment.GetFolderPath(fld), nm); if (File.Exists(sc)) File.Delete(sc); } catch {}
+          foreach (string nm in new string[] { Engine.ShortcutAr, Engine.ShortcutEn }) try { string sc = Path.Combine(Environment.GetFolderPath(fld), nm); if (File.Exists(sc)) File.Delete(sc); } catch {}
       }
 
       // 6) احذف ملفات البرنامج ومجلد الواجهة، ثم الملف التنفيذي والمجلد بعد الخروج.
