@@ -99,8 +99,8 @@ namespace RamGuard {
             try {
                 string p = Path.Combine(Utilities.BaseDir, "incidents.json");
                 if (File.Exists(p)) {
-                    List<object> L = Json.Parse(File.ReadAllText(p, Encoding.UTF8)) as List<object>;
-                    if (L != null) foreach (object o in L) if (o is Dictionary<string, object>) incidents.Add((Dictionary<string, object>)o);
+                    List<object> saved = Json.Parse(File.ReadAllText(p, Encoding.UTF8)) as List<object>;
+                    if (saved != null) foreach (object o in saved) if (o is Dictionary<string, object>) incidents.Add((Dictionary<string, object>)o);
                 }
             } catch {}
         }
@@ -578,8 +578,7 @@ namespace RamGuard {
                 // The RAM ETA counts down to the danger level, not to zero, and is -1 once free
                 // RAM is already at or under that level. Example: 4 GB free, 1.5 GB danger,
                 // falling 128 MB/min gives (4096 - 1536) / 128 = 20 minutes.
-                double availMb = availDropMbMin > 50 && freePhys / 1048576.0 > dangerMb ? (freePhys / 1048576.0 - dangerMb) / availDropMbMin : -1;
-                etaRamMin = availMb;
+                etaRamMin = availDropMbMin > 50 && freePhys / 1048576.0 > dangerMb ? (freePhys / 1048576.0 - dangerMb) / availDropMbMin : -1;
 
                 if ((now - lastHist).TotalSeconds >= 5) {
                     lastHist = now;
@@ -1022,7 +1021,7 @@ namespace RamGuard {
             if (cands.Count == 0) return auto ? null : "لا يوجد برنامج خامل يُخفَّف الآن";
             if (sim) {
                 long heldWs = 0;
-                foreach (ProcSample X in cands) heldWs += X.PrivateWs;
+                foreach (ProcSample x in cands) heldWs += x.PrivateWs;
                 SimLog("trim", "كنت سأخفّف " + cands.Count + " عملية خاملة" + (tabs > 0 ? " (منها " + tabs + " تبويب متصفح خلفي)" : "") + " تمسك " + Utilities.FormatMemory(heldWs / 1048576.0) + " من الرام");
                 return null;
             }
@@ -1540,8 +1539,7 @@ namespace RamGuard {
                 for (int i = 0; i < log.Count && i < 60; i++) {
                     if (!Utilities.IsEnglish) { lg.Add(log[i]); continue; }
                     var lo = new Dictionary<string, object>(log[i]);
-                    object L = lo["msg"];
-                    lo["msg"] = Utilities.Translate(L as string);
+                    lo["msg"] = Utilities.Translate(lo["msg"] as string);
                     lg.Add(lo);
                 }
             st["log"] = lg;
