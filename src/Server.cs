@@ -169,12 +169,12 @@ namespace RamGuard
 
             if (method == "GET" && (path == "/" || path == "/index.html"))
             {
-                string dashBr;
-                try { dashBr = System.IO.File.ReadAllText(System.IO.Path.Combine(Utilities.AppDir, "dashboard.html"), Encoding.UTF8); }
+                string page;
+                try { page = System.IO.File.ReadAllText(System.IO.Path.Combine(Utilities.AppDir, "dashboard.html"), Encoding.UTF8); }
                 catch { Send(s, 500, "text/plain; charset=utf-8", Utilities.Translate("dashboard.html غير موجود بجانب RamGuard.exe")); return; }
                 // The token and language are injected at serve time. The file on disk holds only
                 // the placeholders.
-                Send(s, 200, "text/html; charset=utf-8", dashBr.Replace("{{TOKEN}}", Token).Replace("{{LANG}}", Utilities.IsEnglish ? "en" : "ar"));
+                Send(s, 200, "text/html; charset=utf-8", page.Replace("{{TOKEN}}", Token).Replace("{{LANG}}", Utilities.IsEnglish ? "en" : "ar"));
                 return;
             }
             if (path == "/favicon.ico" || path == "/icon.png")
@@ -471,9 +471,8 @@ namespace RamGuard
         private static byte[] Wav(int kind, int level, int vol)
         {
             int rate = 44100;
-            const int SR = 44100;
             // 1.6 s is 70560 samples, enough for the 1350 ms cue plus overlap tails.
-            var buf = new float[(int)(1.6 * SR)]; // longest cue is 1.35 s; clipped to actual length below
+            var buf = new float[(int)(1.6 * rate)]; // longest cue is 1.35 s; clipped to actual length below
             bool crit = level >= 2;
             // At volume 100 a critical cue peaks near 0.6 per tone. Overlapping tones can pass 1,
             // which the clamp below handles.
