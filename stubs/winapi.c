@@ -122,6 +122,19 @@ static int read_proc(int pid, PROC *p) {
     return 1;
 }
 
+/* Windows starts a new process for a new image; Linux execs it in the same pid, so a process whose image
+   is not its parent's counts as created 100 ns after its start. A fork listed before its exec then does
+   not lend its name to the image it becomes. */
+static int64_t create_time(const PROC *p) {
+    char path[64], mine[4096], theirs[4096];
+    snprintf(path, sizeof path, "/proc/%d/exe", p->pid);
+    ssize_t ml = readlink(path, mine, sizeof mine);
+    snprintf(path, sizeof path, "/proc/%d/exe", p->ppid);
+    ssize_t tl = readlink(path, theirs, sizeof theirs);
+    int forked = ml > 0 && ml == tl && !memcmp(mine, theirs, (size_t)ml);
+    return boot_filetime() + to100ns(p->start) + (forked ? 0 : 1);
+}
+
 /* UTF-8 to UTF-16; returns the units written (at most max) */
 static int utf16(const char *s, size_t len, WCHAR *out, int max) {
     int n = 0;
@@ -170,7 +183,7 @@ uint32_t NtQuerySystemInformation(int cls, uint8_t *buf, int len, int *ret) {
             PUT(uint32_t, 4, p.threads);
             PUT(int64_t, 8, p.rss_anon);
             PUT(uint64_t, 24, (p.utime + p.stime) * 30000000ull);     /* moves with CPU use */
-            PUT(int64_t, 32, boot_filetime() + to100ns(p.start));
+            PUT(int64_t, 32, create_time(&p));
             PUT(int64_t, 40, to100ns(p.utime));
             PUT(int64_t, 48, to100ns(p.stime));
             PUT(uint16_t, 56, nl * 2);
@@ -208,7 +221,7 @@ intptr_t GetCurrentProcess(void) { return -1; }
 BOOL GetProcessTimes(intptr_t h, int64_t *create, int64_t *exit_, int64_t *kernel, int64_t *user) {
     PROC p;
     if (!read_proc(handle_pid(h), &p)) return 0;
-    *create = boot_filetime() + to100ns(p.start);
+    *create = create_time(&p);
     *exit_ = 0;
     *kernel = to100ns(p.stime);
     *user = to100ns(p.utime);
